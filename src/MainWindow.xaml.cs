@@ -209,6 +209,7 @@ namespace Updater
             });
             task.ContinueWith((r) =>
             {
+                if (r.IsFaulted) err.AppendLine(r.Exception.GetBaseException().Message);
                 Dispatcher.Invoke(new Action(() =>
                 {
                     if (err.Length > 0)

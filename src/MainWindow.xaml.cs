@@ -112,6 +112,7 @@ namespace Updater
                 {
                     var msg = "已下载[" + GetMB(a.Current) + "/" + GetMB(a.Total) + "M],速度[" + GetMB(a.Speed) + "M/秒]";
                     ShowStatu(msg);
+                    if (a.Total <= 0) return;
                     var i = a.Current * 100f / a.Total;
                     Pgbar.Value = i;
                     PgBarTxt.Text = i.ToString("0") + "%";

@@ -135,6 +135,7 @@ namespace Updater
         {
             long mb = l / (1024 * 1024);
             double kb = (l - (mb * 1024 * 1024)) / (1024f * 1024f);
+            if (Math.Round(kb, 2, MidpointRounding.AwayFromZero) >= 1) { mb++; kb = 0; }
             return mb.ToString().PadLeft(2, ' ') + "." + kb.ToString("0.00").Substring(2);
         }
 

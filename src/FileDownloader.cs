@@ -24,7 +24,7 @@ namespace Updater
 
         public System.EventHandler<ErrorEventArgs> Error;
 
-        public System.EventHandler<ReporEventtArgs> Report;
+        public System.EventHandler<ReportEventArgs> Report;
 
         public FileDownloader(string url, string saveFileName)
         {
@@ -44,7 +44,7 @@ namespace Updater
                     _lastPos = _current;
                     _tick = tick;
                 }
-                Report(this, new ReporEventtArgs()
+                Report(this, new ReportEventArgs()
                 {
                     Total = _total,
                     Current = _current,

@@ -63,7 +63,7 @@ namespace Updater.Tests
                 r.OutputStream.Write(body, 0, body.Length);
             };
             var fd = new FileDownloader(_url, _saveFileName);
-            ReporEventtArgs last = null;
+            ReportEventArgs last = null;
             Exception error = null;
             var done = new ManualResetEvent(false);
             fd.Report += (s, a) => last = a;

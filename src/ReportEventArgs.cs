@@ -2,7 +2,7 @@ using System;
 
 namespace Updater
 {
-    public class ReporEventtArgs : EventArgs
+    public class ReportEventArgs : EventArgs
     {
         private long _total;
         private long _current;

@@ -36,13 +36,13 @@ namespace Updater
 
         ImageSource ChangeBitmapToImageSource(System.Drawing.Bitmap bitmap)
         {
-            var IntPtr = bitmap.GetHbitmap();
+            var hBitmap = bitmap.GetHbitmap();
             ImageSource wpfBitmap=Imaging.CreateBitmapSourceFromHBitmap(
-                IntPtr,     
-                System.IntPtr.Zero,     
+                hBitmap,     
+                IntPtr.Zero,     
                 Int32Rect.Empty,
                 BitmapSizeOptions.FromEmptyOptions());
-            if (!DeleteObject(IntPtr))
+            if (!DeleteObject(hBitmap))
             {
                 throw new Win32Exception();
             }

@@ -92,7 +92,7 @@ namespace Updater
             {
                 Dispatcher.Invoke(new Action(() =>
                 {
-                    ShowStatu("下载完成,解压文件...");
+                    ShowStatus("下载完成,解压文件...");
                 }));
                 UpdateFile();
             };
@@ -111,7 +111,7 @@ namespace Updater
                 Dispatcher.Invoke(new Action(() =>
                 {
                     var msg = "已下载[" + GetMB(a.Current) + "/" + GetMB(a.Total) + "M],速度[" + GetMB(a.Speed) + "M/秒]";
-                    ShowStatu(msg);
+                    ShowStatus(msg);
                     if (a.Total <= 0) return;
                     var i = a.Current * 100f / a.Total;
                     Pgbar.Value = i;
@@ -123,7 +123,7 @@ namespace Updater
 
         }
 
-        void ShowStatu(string msg)
+        void ShowStatus(string msg)
         {
             Dispatcher.Invoke(new Action(() =>
             {
@@ -157,10 +157,10 @@ namespace Updater
                             err.AppendLine(zipName);
                             continue;
                         }
-                        string directorName = Path.GetDirectoryName(zipName);
-                        if (!string.IsNullOrEmpty(directorName))
+                        string directoryName = Path.GetDirectoryName(zipName);
+                        if (!string.IsNullOrEmpty(directoryName))
                         {
-                            string destinationFilePath = Path.Combine(dir, directorName);
+                            string destinationFilePath = Path.Combine(dir, directoryName);
                             if (!Directory.Exists(destinationFilePath))
                                 Directory.CreateDirectory(destinationFilePath);
                         }
@@ -168,8 +168,8 @@ namespace Updater
                         if (!string.IsNullOrEmpty(fileName))
                         {
                             updateFiles.Add(zipName);
-                            ShowStatu("解压" + fileName);
-                            var savefileName = Path.Combine(dir, directorName, fileName);
+                            ShowStatus("解压" + fileName);
+                            var savefileName = Path.Combine(dir, directoryName, fileName);
                             using (FileStream fileWriter = File.Create(savefileName))
                             {
                                 int size = 2048;
@@ -199,7 +199,7 @@ namespace Updater
                         {
                             Directory.CreateDirectory(dfPath);
                         }
-                        ShowStatu("更新" + updateFile);
+                        ShowStatus("更新" + updateFile);
                         File.Copy(sf, df, true);
                     }
                     catch

@@ -131,12 +131,12 @@ namespace Updater
             }));
         }
 
-        string GetMB(long l)
+        string GetMB(long bytes)
         {
-            long mb = l / (1024 * 1024);
-            double kb = (l - (mb * 1024 * 1024)) / (1024f * 1024f);
-            if (Math.Round(kb, 2, MidpointRounding.AwayFromZero) >= 1) { mb++; kb = 0; }
-            return mb.ToString().PadLeft(2, ' ') + "." + kb.ToString("0.00").Substring(2);
+            long mb = bytes / (1024 * 1024);
+            double fraction = (bytes - (mb * 1024 * 1024)) / (1024f * 1024f);
+            if (Math.Round(fraction, 2, MidpointRounding.AwayFromZero) >= 1) { mb++; fraction = 0; }
+            return mb.ToString().PadLeft(2, ' ') + "." + fraction.ToString("0.00").Substring(2);
         }
 
         void UpdateFile()
